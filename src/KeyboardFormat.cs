@@ -176,7 +176,7 @@ namespace Velderen.UCR10
             return new KeyboardFormat((KeyboardEncoding)type,
                 Text(b, 4), Text(b, 12),
                 (b[0] & 1) != 0, (b[0] & 2) != 0,
-                Math.Min(64, b[1]), Math.Min(64, b[2]),
+                Math.Min(64, (int)b[1]), Math.Min(64, (int)b[2]),
                 b[20] == 0 ? Default.KeyIntervalMs : b[20], b[21] * 10, b[22] * 100);
         }
 

@@ -1,6 +1,6 @@
 namespace Velderen.UCR10
 {
-    /// <summary>What <see cref="Ucr10Reader.GetInfo"/> reports.</summary>
+    /// <summary>What <see cref="Ucr10Reader.Info"/> reports.</summary>
     public sealed class ReaderInfo
     {
         /// <summary>The reader's firmware version.</summary>
