@@ -117,7 +117,7 @@ static void load(char *text)
         if (!strcmp(word, "reader")) {
             present = 1;
             fw[0] = 1; fw[1] = 0; memset(serial, 0, 4); type = 0x0F;
-            max_freq = (4 & 0x0C) << 4 | 14; min_freq = 0; power = 26; work_mode = 0;
+            max_freq = (4 & 0x0C) << 4 | 14; min_freq = 0; power = 26; work_mode = 0; /* EU: band 4, 0..14 */
         }
         else if (!strcmp(word, "tag") && tag_count < MAX_TAGS) {
             t = &tags[tag_count++];
