@@ -183,8 +183,8 @@ static int check_access(Tag *t, int bank, int ptr, int count, const u8 *pwd, int
 {
     if (bank > 3) return PARAMETER_ERROR;
     if (ptr + count > t->words[bank]) { *tagError = 3; return TAG_ERROR; }
-    if (!is_zero(pwd) && memcmp(pwd, t->mem[0] + 4, 4)) return 5;
     int authorised = !memcmp(pwd, t->mem[0] + 4, 4);
+    if (!is_zero(pwd) && !authorised) return 5;
     if (writing && bank == 2) { *tagError = 4; return TAG_ERROR; }
     for (int w = ptr; w < ptr + count; w++) {
         u8 state = t->lock[area_of(bank, w)];
