@@ -1,6 +1,6 @@
 namespace Velderen.UCR10
 {
-    // Forwards IUcr10Native to the UHFReader09.dll entry points declared in Ucr10Native.
+    // Forwards IUcr10Native to the VelderenUCR10.dll entry points declared in Ucr10Native.
     internal sealed class DllNative : IUcr10Native
     {
         /// <summary>

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Velderen.UCR10
 {
-    /// <summary>A UHFReader09.dll error status, with the tag's own code when there is one.</summary>
+    /// <summary>A VelderenUCR10.dll error status, with the tag's own code when there is one.</summary>
     public class Ucr10Exception : Exception
     {
         // The reader's status codes, plus negative ones of this SDK.

@@ -62,10 +62,10 @@ namespace Velderen.UCR10
         private readonly FairLock io = new FairLock();
 
         // TID reads are what embedded reads cost; a tag that won't answer one would otherwise cost every
-        // round forever. Keyed on epc — same tag comes back under the same one.
+        // round forever. Keyed on epc — same tag comes back under the same one — and the words read.
         private readonly Dictionary<string, string> tidCache = new Dictionary<string, string>();
         /// <summary>
-        /// Counts failed TID reads per EPC. It is touched only under io and cleared only by Close.
+        /// Counts failed TID reads per EPC and words read. It is touched only under io and cleared only by Close.
         /// </summary>
         private readonly Dictionary<string, int> tidTries = new Dictionary<string, int>();
 
@@ -509,16 +509,18 @@ namespace Velderen.UCR10
             var filled = new List<Tag>(tags.Count);
             foreach (var tag in tags)
             {
+                // A changed address or count is a new read, not answered with the words cached before.
+                string key = tag.Epc + "@" + e.Address + "+" + e.Words;
                 // Cache hits and tags that have given up cost nothing against the budget.
-                if (tid && tidCache.TryGetValue(tag.Epc, out var cached)) { filled.Add(tag.WithData(cached)); continue; }
-                if (tid && tidTries.TryGetValue(tag.Epc, out var n) && n >= TidMaxTries) { filled.Add(tag); continue; }
+                if (tid && tidCache.TryGetValue(key, out var cached)) { filled.Add(tag.WithData(cached)); continue; }
+                if (tid && tidTries.TryGetValue(key, out var n) && n >= TidMaxTries) { filled.Add(tag); continue; }
                 // The budget is checked after the decrement's old value, so exactly `budget` reads
                 // happen per round.
                 if (budget-- <= 0) { filled.Add(tag); continue; }     // over budget this round
                 string got = ReadEmbeddedLocked(tag.Epc, e);
                 if (got != null)
                 {
-                    if (tid) tidCache[tag.Epc] = got;
+                    if (tid) tidCache[key] = got;
                     filled.Add(tag.WithData(got));
                 }
                 else
@@ -526,7 +528,7 @@ namespace Velderen.UCR10
                     // Failures are counted only for TID. Once an EPC reaches TidMaxTries it is
                     // never read again until Close clears the counts. Other banks are retried
                     // every round within the budget.
-                    if (tid) tidTries[tag.Epc] = tidTries.TryGetValue(tag.Epc, out var n2) ? n2 + 1 : 1;
+                    if (tid) tidTries[key] = tidTries.TryGetValue(key, out var n2) ? n2 + 1 : 1;
                     filled.Add(tag);
                 }
             }

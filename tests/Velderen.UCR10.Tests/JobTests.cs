@@ -113,6 +113,8 @@ namespace Velderen.UCR10.Tests
                 Assert.Equal(new[] { "E2801160", "E2003412" }, r.InventoryOnce(100).Select(t => t.Data));
                 Field.Write(Field.Reader + $"\ntag epc={A} tid=11112222");
                 Assert.Equal("E2801160", r.InventoryOnce(100).Single().Data);
+                r.SetEmbeddedRead(MemoryBank.Tid, 1, 1);
+                Assert.Equal("2222", r.InventoryOnce(100).Single().Data);
                 r.SetEmbeddedRead(null, 0, 0);
                 Assert.Equal("", r.InventoryOnce(100).Single().Data);
             }
