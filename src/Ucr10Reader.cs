@@ -525,8 +525,8 @@ namespace Velderen.UCR10
                 }
                 else
                 {
-                    // Failures are counted only for TID. Once an EPC reaches TidMaxTries it is
-                    // never read again until Close clears the counts. Other banks are retried
+                    // Failures are counted only for TID. Once an EPC reaches TidMaxTries for a read it
+                    // is never read so again until Close clears the counts. Other banks are retried
                     // every round within the budget.
                     if (tid) tidTries[key] = tidTries.TryGetValue(key, out var n2) ? n2 + 1 : 1;
                     filled.Add(tag);
