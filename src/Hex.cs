@@ -35,12 +35,12 @@ namespace Velderen.UCR10
                 // Example: "ABC" becomes "0ABC", which gives { 0x0A, 0xBC }.
                 text = "0" + text;
             }
-            byte[] out_ = new byte[text.Length / 2];
-            for (int i = 0; i < out_.Length; i++)
+            byte[] bytes = new byte[text.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
             {
-                out_[i] = Convert.ToByte(text.Substring(i * 2, 2), 16);
+                bytes[i] = Convert.ToByte(text.Substring(i * 2, 2), 16);
             }
-            return out_;
+            return bytes;
         }
 
         /// <summary>b[offset .. offset+count) as upper-hex, two digits a byte.</summary>

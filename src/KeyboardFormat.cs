@@ -148,23 +148,23 @@ namespace Velderen.UCR10
 
         internal byte[] ToBytes()
         {
-            byte[] out_ = new byte[BlockSize];
+            byte[] block = new byte[BlockSize];
             // Bit 0 = cut enabled, bit 1 = cut from the end.
-            out_[0] = (byte)((Cut ? 1 : 0) | (CutFromEnd ? 2 : 0));
-            out_[1] = (byte)CutOffset;
-            out_[2] = (byte)CutLength;
-            out_[3] = (byte)Encoding;
+            block[0] = (byte)((Cut ? 1 : 0) | (CutFromEnd ? 2 : 0));
+            block[1] = (byte)CutOffset;
+            block[2] = (byte)CutLength;
+            block[3] = (byte)Encoding;
             // Typeable limits text to 8 ASCII characters, so it never spills into the suffix at 12
             // or the interval at 20. Unused bytes stay zero and end the text on reading.
-            Put(out_, 4, Prefix);
-            Put(out_, 12, Suffix);
-            out_[20] = (byte)KeyIntervalMs;
+            Put(block, 4, Prefix);
+            Put(block, 12, Suffix);
+            block[20] = (byte)KeyIntervalMs;
             // TagIntervalMs is always a multiple of 10 here, so the division is exact and at most
             // 255.
-            out_[21] = (byte)(TagIntervalMs / 10);
-            out_[22] = (byte)(RepeatFilterMs / 100);
+            block[21] = (byte)(TagIntervalMs / 10);
+            block[22] = (byte)(RepeatFilterMs / 100);
             // Bytes 23..31 are always left zero.
-            return out_;
+            return block;
         }
 
         // A short or missing block reads as Default; out-of-range fields clamp instead of failing.

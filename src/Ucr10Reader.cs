@@ -453,16 +453,16 @@ namespace Velderen.UCR10
                 Array.Copy(m, data, l);
                 flag = 1;
             }
-            byte n = 0; int total = 0, staged = 0, rc;
+            byte antennaOut = 0; int total = 0, tagCount = 0, rc;
             rc = native.Inventory_G2(ref address, (byte)qValue, (byte)sess, bank, adr, len, data, flag,
                 0, 0, 0, (byte)tgt, Antenna1, (byte)scanTime, 1,
-                epcList, ref n, ref total, ref staged, handle);
+                epcList, ref antennaOut, ref total, ref tagCount, handle);
             // Statuses 0-4 and 0xFB still carry a usable list, and they are reported as 0. Any
             // other status yields no tags and is returned, which makes a non-zero result always
             // mean an empty list.
-            bool data_ok = rc <= 4 || rc == 0xFB;
-            tags = data_ok ? ParseEpcList(epcList, total, staged, DateTime.Now) : new List<Tag>();
-            return data_ok ? 0 : rc;
+            bool dataOk = rc <= 4 || rc == 0xFB;
+            tags = dataOk ? ParseEpcList(epcList, total, tagCount, DateTime.Now) : new List<Tag>();
+            return dataOk ? 0 : rc;
         }
 
         /// <summary>
@@ -513,7 +513,7 @@ namespace Velderen.UCR10
                 string key = tag.Epc + "@" + e.Address + "+" + e.Words;
                 // Cache hits and tags that have given up cost nothing against the budget.
                 if (tid && tidCache.TryGetValue(key, out var cached)) { filled.Add(tag.WithData(cached)); continue; }
-                if (tid && tidTries.TryGetValue(key, out var n) && n >= TidMaxTries) { filled.Add(tag); continue; }
+                if (tid && tidTries.TryGetValue(key, out var tries) && tries >= TidMaxTries) { filled.Add(tag); continue; }
                 // The budget is checked after the decrement's old value, so exactly `budget` reads
                 // happen per round.
                 if (budget-- <= 0) { filled.Add(tag); continue; }     // over budget this round
@@ -528,7 +528,7 @@ namespace Velderen.UCR10
                     // Failures are counted only for TID. Once an EPC reaches TidMaxTries for a read it
                     // is never read so again until Close clears the counts. Other banks are retried
                     // every round within the budget.
-                    if (tid) tidTries[key] = tidTries.TryGetValue(key, out var n2) ? n2 + 1 : 1;
+                    if (tid) tidTries[key] = tidTries.TryGetValue(key, out var prior) ? prior + 1 : 1;
                     filled.Add(tag);
                 }
             }
@@ -650,30 +650,30 @@ namespace Velderen.UCR10
                 }
                 // Keep the PC (it carries the EPC's length in words), or write length + EPC together.
                 var pc = new byte[320];
-                int rc2 = -1;
-                // rc2 starts at -1 so at least one read is made. As in the other retry loops,
+                int readRc = -1;
+                // readRc starts at -1 so at least one read is made. As in the other retry loops,
                 // status 5 stops retrying as well as success.
-                for (int attempt = 0; attempt < OpRetries && rc2 != 0 && rc2 != 5; attempt++)
-                    rc2 = native.ReadData_G2(ref address, cur, Words(cur), (byte)MemoryBank.Epc, 1, 1,
+                for (int attempt = 0; attempt < OpRetries && readRc != 0 && readRc != 5; attempt++)
+                    readRc = native.ReadData_G2(ref address, cur, Words(cur), (byte)MemoryBank.Epc, 1, 1,
                         pwd, 0, NoMaskAdr, 0, NoMaskData, pc, ref err, handle);
-                if (rc2 != 0) throw new Ucr10Exception(rc2, "couldn't read the tag's PC word: " + Ucr10Exception.Describe(rc2, err));
+                if (readRc != 0) throw new Ucr10Exception(readRc, "couldn't read the tag's PC word: " + Ucr10Exception.Describe(readRc, err));
                 int oldPc = (pc[0] << 8) | pc[1];
                 // The length lives in the PC's top five bits, and the rest is kept. For example,
                 // old PC 0x3000 (6 words) with an 8-word EPC gives 0x4000.
-                int pc2 = PcFor(oldPc, b.Length / 2);
-                int rc3;
+                int newPc = PcFor(oldPc, b.Length / 2);
+                int writeRc;
                 // When the length is unchanged, only the EPC from word 2 is written. Otherwise PC
                 // and EPC go in one write from word 1, so the tag never carries a length that
                 // disagrees with its EPC.
-                if (pc2 == oldPc) rc3 = WriteWordsLocked(cur, (byte)MemoryBank.Epc, 2, b, pwd, ref err);
+                if (newPc == oldPc) writeRc = WriteWordsLocked(cur, (byte)MemoryBank.Epc, 2, b, pwd, ref err);
                 else
                 {
                     var both = new byte[2 + b.Length];
-                    both[0] = (byte)(pc2 >> 8); both[1] = (byte)pc2;
+                    both[0] = (byte)(newPc >> 8); both[1] = (byte)newPc;
                     Array.Copy(b, 0, both, 2, b.Length);
-                    rc3 = WriteWordsLocked(cur, (byte)MemoryBank.Epc, 1, both, pwd, ref err);
+                    writeRc = WriteWordsLocked(cur, (byte)MemoryBank.Epc, 1, both, pwd, ref err);
                 }
-                if (rc3 != 0) throw new Ucr10Exception(rc3, err);
+                if (writeRc != 0) throw new Ucr10Exception(writeRc, err);
             }
             finally { io.Exit(); }
         }
