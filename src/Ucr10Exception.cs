@@ -67,35 +67,35 @@ namespace Velderen.UCR10
         {
             switch (status)
             {
-                case -1: return "reader not open";
-                case -3: return "an inventory is running";
-                case -4: return "invalid argument";
-                case -5: return "no UCR10 found — plug it in";
+                case NotOpen: return "reader not open";
+                case Busy: return "an inventory is running";
+                case InvalidArgument: return "invalid argument";
+                case NotFound: return "no UCR10 found — plug it in";
                 case 0: return "OK";
-                case 5: return "wrong access password";
-                case 9: return "wrong kill password";
-                case 10: return "kill password can't be all zeros";
-                case 11: return "the tag doesn't support this command";
-                case 12: return "this command needs a non-zero access password";
+                case WrongAccessPassword: return "wrong access password";
+                case WrongKillPassword: return "wrong kill password";
+                case ZeroKillPassword: return "kill password can't be all zeros";
+                case UnsupportedByTag: return "the tag doesn't support this command";
+                case ZeroAccessPassword: return "this command needs a non-zero access password";
                 case 13: return "the tag is read-protected";
                 case 14: return "the tag isn't read-protected";
-                case 16: return "some words are locked";
-                case 17: return "lock failed";
-                case 18: return "already locked";
-                case 19: return "setting not saved (valid until the reader is unplugged)";
-                case 20: return "the reader couldn't apply that setting";
+                case WordsLocked: return "some words are locked";
+                case LockFailed: return "lock failed";
+                case AlreadyLocked: return "already locked";
+                case NotSaved: return "setting not saved (valid until the reader is unplugged)";
+                case SettingRejected: return "the reader couldn't apply that setting";
                 // Code 25 covers both the unsupported-command case (11) and the zero-password case
                 // (12).
                 case 25: return "the tag doesn't support this command, or it needs a non-zero access password";
-                case 248: return "antenna check failed";
-                case 249: return "operation failed";
-                case 250: return "tag found but the link was too weak — move closer";
-                case 251: return "no tag found";
+                case AntennaError: return "antenna check failed";
+                case OperationFailed: return "operation failed";
+                case WeakLink: return "tag found but the link was too weak — move closer";
+                case NoTag: return "no tag found";
                 // The tag's code is only consulted for status 252.
-                case 252: return "tag error: " + TagErrorText(tagError);
-                case 253: return "command length error";
-                case 254: return "the reader doesn't know this command";
-                case 48: return "no reply from the reader";
+                case TagErrorStatus: return "tag error: " + TagErrorText(tagError);
+                case LengthError: return "command length error";
+                case IllegalCommand: return "the reader doesn't know this command";
+                case NoReply: return "no reply from the reader";
                 case 238: return "unexpected reply";
                 case 49: return "garbled reply from the reader";
                 case 50: return "reply of the wrong length";
@@ -104,7 +104,7 @@ namespace Velderen.UCR10
                 case 54: return "the reader is closed";
                 case 55: return "invalid reader handle";
                 case 56: return "invalid port";
-                case 255: return "invalid parameter";
+                case ParameterError: return "invalid parameter";
                 // Only the low byte is shown: status 300 prints "error 0x2C", and -2 prints "error
                 // 0xFE", the same digits as 254.
                 default: return "error 0x" + (status & 0xFF).ToString("X2", CultureInfo.InvariantCulture);

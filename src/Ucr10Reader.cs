@@ -84,7 +84,7 @@ namespace Velderen.UCR10
             Ucr10Native.Load();
             int handle = 0;
             if (Ucr10Native.OpenUSBPort(ref handle) != 0)
-                throw new Ucr10Exception(-5);
+                throw new Ucr10Exception(Ucr10Exception.NotFound);
             var native = new DllNative();
             var r = new Ucr10Reader(native, handle);
             // If set-up fails, the port opened here is closed before the error goes on, so no
@@ -110,7 +110,7 @@ namespace Velderen.UCR10
                 byte type = 0, maxFreq = 0, minFreq = 0, power = 0, unused = 0;
                 if (native.GetReaderInformation(ref address, soft, ref type, ref unused, ref maxFreq, ref minFreq, ref power,
                         ref unused, ref unused, ref unused, ref unused, ref unused, handle) != 0)
-                    throw new Ucr10Exception(0x30, "the UCR10 didn't answer — unplug it and plug it back in");
+                    throw new Ucr10Exception(Ucr10Exception.NoReply, "the UCR10 didn't answer — unplug it and plug it back in");
 
                 var ser = new byte[4];
                 // An unreadable serial number becomes an empty string rather than failing the
@@ -174,14 +174,14 @@ namespace Velderen.UCR10
         /// <summary>Whether the device was in keyboard mode when it was found, and was switched to answer mode.</summary>
         public bool WasInKeyboardMode => wasInKeyboardMode;
 
-        private void EnsureOpen() { if (!open) throw new Ucr10Exception(-1); }
+        private void EnsureOpen() { if (!open) throw new Ucr10Exception(Ucr10Exception.NotOpen); }
 
         private void EnsureIdle()
         {
             EnsureOpen();
             // One-off operations are refused while the inventory loop runs rather than
             // interleaving with it.
-            if (loop != null) throw new Ucr10Exception(-3);
+            if (loop != null) throw new Ucr10Exception(Ucr10Exception.Busy);
         }
 
         // ---- config --------------------------------------------------------------------------
@@ -293,7 +293,7 @@ namespace Velderen.UCR10
             {
                 // The check and the start happen under loopGate, so two callers can't both start a
                 // loop.
-                if (loop != null) throw new Ucr10Exception(-3);
+                if (loop != null) throw new Ucr10Exception(Ucr10Exception.Busy);
                 var t = new Thread(() => InventoryLoop(onTags, onError, onStopped)) { IsBackground = true, Name = "ucr10-inventory" };
                 // The slot is filled before Start so that the new thread's first `loop == me`
                 // check passes; filling it after could let the loop exit at once.
@@ -332,7 +332,7 @@ namespace Velderen.UCR10
                     // while this thread waited. A thrown round counts as a link error (0x30) with
                     // no tags.
                     try { if (loop != me || !open) break; rc = RoundLocked(q, session, RoundTarget(onB), RoundScanTime, out tags); tags = FillEmbeddedLocked(tags, budgeted: true); }
-                    catch (Exception e) { Trace.TraceWarning("UCR10 inventory round error: " + e); rc = 0x30; tags = new List<Tag>(); }
+                    catch (Exception e) { Trace.TraceWarning("UCR10 inventory round error: " + e); rc = Ucr10Exception.NoReply; tags = new List<Tag>(); }
                     finally { io.Exit(); }
 
                     // The callback runs after the lock is released, so other callers aren't held
@@ -349,7 +349,7 @@ namespace Velderen.UCR10
                             // already false inside it. The finally still calls onStopped
                             // afterwards.
                             lock (loopGate) { if (loop == me) loop = null; }
-                            try { onError?.Invoke(new Ucr10Exception(0x30, "the UCR10 stopped answering — check the USB-C connection")); }
+                            try { onError?.Invoke(new Ucr10Exception(Ucr10Exception.NoReply, "the UCR10 stopped answering — check the USB-C connection")); }
                             catch (Exception e) { Trace.TraceWarning("UCR10 onError threw: " + e); }
                             return;
                         }
@@ -449,7 +449,7 @@ namespace Velderen.UCR10
                 int l = Math.Min(m.Length, 31);
                 // Bank 1 is the EPC bank, and bit 32 is where the EPC begins, after the CRC and PC
                 // words, so the mask matches an EPC prefix.
-                bank = 1; adr = new byte[] { 0, 32 }; len = (byte)(l * 8); data = new byte[l];
+                bank = (byte)MemoryBank.Epc; adr = new byte[] { 0, 32 }; len = (byte)(l * 8); data = new byte[l];
                 Array.Copy(m, data, l);
                 flag = 1;
             }
@@ -460,7 +460,7 @@ namespace Velderen.UCR10
             // Statuses 0-4 and 0xFB still carry a usable list, and they are reported as 0. Any
             // other status yields no tags and is returned, which makes a non-zero result always
             // mean an empty list.
-            bool dataOk = rc <= 4 || rc == 0xFB;
+            bool dataOk = rc <= 4 || rc == Ucr10Exception.NoTag;
             tags = dataOk ? ParseEpcList(epcList, total, tagCount, DateTime.Now) : new List<Tag>();
             return dataOk ? 0 : rc;
         }
@@ -573,7 +573,7 @@ namespace Velderen.UCR10
                         pwd, 0, NoMaskAdr, 0, NoMaskData, data, ref err, handle);
                     // Status 5 stops the retries as well as success, and is then thrown with the
                     // error code.
-                    if (rc == 0 || rc == 5) break;
+                    if (rc == 0 || rc == Ucr10Exception.WrongAccessPassword) break;
                 }
                 if (rc != 0) throw new Ucr10Exception(rc, err);
                 return Hex.Of(data, 0, wordCount * 2);
@@ -614,7 +614,7 @@ namespace Velderen.UCR10
             {
                 rc = native.WriteData_G2(ref address, tag ?? NoEpc, (byte)(data.Length / 2),
                     Words(tag), bank, (byte)wordAddress, data, pwd, 0, NoMaskAdr, 0, NoMaskData, ref err, handle);
-                if (rc == 0 || rc == 5) break;
+                if (rc == 0 || rc == Ucr10Exception.WrongAccessPassword) break;
             }
             return rc;
         }
@@ -653,7 +653,7 @@ namespace Velderen.UCR10
                 int readRc = -1;
                 // readRc starts at -1 so at least one read is made. As in the other retry loops,
                 // status 5 stops retrying as well as success.
-                for (int attempt = 0; attempt < OpRetries && readRc != 0 && readRc != 5; attempt++)
+                for (int attempt = 0; attempt < OpRetries && readRc != 0 && readRc != Ucr10Exception.WrongAccessPassword; attempt++)
                     readRc = native.ReadData_G2(ref address, cur, Words(cur), (byte)MemoryBank.Epc, 1, 1,
                         pwd, 0, NoMaskAdr, 0, NoMaskData, pc, ref err, handle);
                 if (readRc != 0) throw new Ucr10Exception(readRc, "couldn't read the tag's PC word: " + Ucr10Exception.Describe(readRc, err));
@@ -826,7 +826,7 @@ namespace Velderen.UCR10
         /// <summary>
         /// The statuses 0x30–0x38: the round failed at the reader or the link, rather than finding no tags.
         /// </summary>
-        private static bool IsLinkError(int rc) => rc >= 0x30 && rc <= 0x38;
+        private static bool IsLinkError(int rc) => rc >= Ucr10Exception.NoReply && rc <= 0x38;
 
         /// <summary>
         /// Band goes in bits 16 and up, the max channel in bits 8-15 and the min channel in bits
@@ -838,7 +838,7 @@ namespace Velderen.UCR10
         /// </summary>
         private static byte Words(byte[] epc) => (byte)(epc == null ? 0 : epc.Length / 2);
         private static int Clamp(int v, int lo, int hi) => Math.Max(lo, Math.Min(hi, v));
-        private static Ucr10Exception Invalid(string why) => new Ucr10Exception(-4, why);
+        private static Ucr10Exception Invalid(string why) => new Ucr10Exception(Ucr10Exception.InvalidArgument, why);
 
         private static void CheckBank(MemoryBank bank)
         { if (!Enum.IsDefined(typeof(MemoryBank), bank)) throw new ArgumentOutOfRangeException(nameof(bank)); }
